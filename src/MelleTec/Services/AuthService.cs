@@ -280,10 +280,8 @@ public class AuthService
         // of byte 8 to 10 (RFC 4122 variant), keeping the low bits of each hash byte.
         hash[6] = (byte)((hash[6] & 0x0f) | 0x30);
         hash[8] = (byte)((hash[8] & 0x3f) | 0x80);
-        // The Guid(byte[]) constructor reads the first three fields little-endian, so the printed
-        // text has those groups byte-swapped relative to the hash order and the version nibble
-        // does not land where the raw bytes put it.
-        return new Guid(hash).ToString("D");
+        // The bytes are read big-endian, so the text keeps the hash order, as servers print it.
+        return new Guid(hash, bigEndian: true).ToString("D");
     }
 
     // ---------- 内部实现：以 MSA 访问令牌换取 Minecraft 访问令牌 ----------

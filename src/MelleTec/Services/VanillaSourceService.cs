@@ -31,6 +31,21 @@ public static class VanillaSourceService
         return urls;
     }
 
+    /// <summary>
+    /// Addresses for one game file (client jar, library, asset), the chosen source first: BMCLAPI
+    /// serves Mojang's meta and data under its root, libraries under /maven and assets under /assets.
+    /// </summary>
+    public static List<string> GetDownloadUrls(string source, string officialUrl)
+    {
+        var mirrored = officialUrl
+            .Replace(MojangMetaBase, BmclapiMetaBase)
+            .Replace("https://piston-data.mojang.com", BmclapiMetaBase)
+            .Replace("https://libraries.minecraft.net", BmclapiMetaBase + "/maven")
+            .Replace("https://resources.download.minecraft.net", BmclapiMetaBase + "/assets");
+        var urls = source == SourceBmclapi ? new List<string> { mirrored, officialUrl } : new List<string> { officialUrl, mirrored };
+        return urls.Distinct().ToList();
+    }
+
     public static async Task<string> GetStringWithFallbackAsync(IEnumerable<string> urls)
     {
         Exception? last = null;

@@ -292,7 +292,8 @@ public class MainViewModel : ViewModelBase
         // through the dispatcher once the query returns.
         ServerStatusText = "正在检测...";
         ServerPlayersText = "-- / --";
-        var status = await ServerStatusService.Instance.QueryAsync("203.0.113.10", 30411);
+        var settings = _settingsService.Load();
+        var status = await ServerStatusService.Instance.QueryAsync(settings.ServerHost, settings.ServerPort);
         _dispatcher.TryEnqueue(() =>
         {
             ServerOnline = status.Online;

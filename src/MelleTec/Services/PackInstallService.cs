@@ -1,0 +1,113 @@
+using System.IO;
+using System.Text.Json;
+using MelleTec.Models;
+
+namespace MelleTec.Services;
+
+/// <summary>安装原版版本与整合包，并补全版本所需的游戏文件。</summary>
+public class PackInstallService
+{
+    public static PackInstallService Instance { get; } = new();
+
+    /// <summary>Maven 坐标 "group:artifact:version[:classifier][@ext]" 对应的相对路径。</summary>
+    public static string GetMavenPath(string name)
+    {
+        var ext = "jar";
+        var at = name.IndexOf('@');
+        if (at >= 0) { ext = name[(at + 1)..]; name = name[..at]; }
+        var parts = name.Split(':');
+        var file = parts[1] + "-" + parts[2] + (parts.Length > 3 ? "-" + parts[3] : "") + "." + ext;
+        return string.Join('/', parts[0].Replace('.', '/'), parts[1], parts[2], file);
+    }
+
+    /// <summary>
+    /// 本机适用的库文件（规则允许的库本体与本系统的 natives），IsNative 表示需解压的 natives 包。
+    /// </summary>
+    public static List<(DownloadTask Task, bool IsNative)> GetLibraryFiles(VersionJson version, string mcDir, string source)
+    {
+        var result = new List<(DownloadTask, bool)>();
+        var libDir = Path.Combine(mcDir, "libraries");
+        foreach (var lib in version.Libraries ?? new List<MinecraftLibrary>())
+        {
+            // A library without rules always applies; RulesMatch answers false for an empty list.
+            if (lib.Rules is { Count: > 0 } && !VersionParserService.RulesMatch(lib.Rules)) continue;
+            var artifact = lib.Downloads?.Artifact;
+            if (artifact != null && !string.IsNullOrEmpty(artifact.Path))
+                result.Add((ToTask(artifact, libDir, source), false));
+            else if (artifact == null && lib.Natives == null && !string.IsNullOrEmpty(lib.Name))
+            {
+                var path = GetMavenPath(lib.Name);
+                var baseUrl = string.IsNullOrEmpty(lib.Url) ? "https://libraries.minecraft.net/" : lib.Url;
+                result.Add((ToTask(new DownloadArtifact { Path = path, Url = baseUrl.TrimEnd('/') + "/" + path }, libDir, source), false));
+            }
+            if (lib.Natives != null && lib.Natives.TryGetValue(OsRule.CurrentName, out var classifier))
+            {
+                classifier = classifier.Replace("${arch}", Environment.Is64BitOperatingSystem ? "64" : "32");
+                if (lib.Downloads?.Classifiers != null && lib.Downloads.Classifiers.TryGetValue(classifier, out var native))
+                    result.Add((ToTask(native, libDir, source), true));
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// 版本所需的全部文件：客户端 jar、库、资源索引与资源对象。资源索引缺失或损坏时先下载它以列出对象。
+    /// </summary>
+    public async Task<List<DownloadTask>> GetVersionFilesAsync(VersionJson version, string mcDir, string source,
+        CancellationToken ct = default)
+    {
+        var tasks = new List<DownloadTask>();
+        var jarId = string.IsNullOrWhiteSpace(version.Jar) ? version.Id : version.Jar;
+        if (version.Downloads?.Client is { } client && !string.IsNullOrEmpty(client.Url))
+        {
+            client.Path = Path.Combine("versions", jarId, jarId + ".jar");
+            tasks.Add(ToTask(client, mcDir, source));
+        }
+        tasks.AddRange(GetLibraryFiles(version, mcDir, source).Select(f => f.Task));
+
+        if (version.AssetIndex is { } index && !string.IsNullOrEmpty(index.Url))
+        {
+            var indexTask = ToTask(new DownloadArtifact { Path = $"indexes/{index.Id}.json", Url = index.Url, Sha1 = index.Sha1, Size = index.Size },
+                Path.Combine(mcDir, "assets"), source);
+            if (DownloadService.NeedsDownload(indexTask) && !await DownloadService.Instance.DownloadOneAsync(indexTask, null, ct))
+                throw new IOException($"资源索引下载失败：{index.Id}");
+            using var doc = JsonDocument.Parse(await File.ReadAllTextAsync(indexTask.LocalPath, ct));
+            foreach (var obj in doc.RootElement.GetProperty("objects").EnumerateObject())
+            {
+                var hash = obj.Value.GetProperty("hash").GetString()!;
+                var sub = hash[..2] + "/" + hash;
+                tasks.Add(ToTask(new DownloadArtifact
+                {
+                    Path = sub, Url = "https://resources.download.minecraft.net/" + sub, Sha1 = hash,
+                    Size = obj.Value.TryGetProperty("size", out var size) ? size.GetInt64() : 0
+                }, Path.Combine(mcDir, "assets", "objects"), source));
+            }
+        }
+        return tasks;
+    }
+
+    /// <summary>
+    /// 检查并下载版本缺失或校验不符的文件（下载源与并发数取自设置）；仍有失败时抛出 IOException。
+    /// </summary>
+    public async Task DownloadVersionFilesAsync(VersionJson version, Action<string>? onStatus,
+        IProgress<DownloadProgress>? progress, CancellationToken ct = default)
+    {
+        var settings = SettingsService.Instance.Load();
+        var mcDir = ConfigService.Instance.MinecraftDirectory;
+        onStatus?.Invoke("正在检查游戏文件...");
+        var files = await GetVersionFilesAsync(version, mcDir, settings.VanillaDownloadSource, ct);
+        onStatus?.Invoke($"正在下载游戏文件（共 {files.Count} 个）...");
+        var failed = await DownloadService.Instance.DownloadAllAsync(files, settings.DownloadThreads, progress, ct);
+        if (failed.Count > 0)
+            throw new IOException($"{failed.Count} 个文件下载失败，例如：{failed[0].DisplayName}");
+    }
+
+    private static DownloadTask ToTask(DownloadArtifact artifact, string root, string source) => new()
+    {
+        Urls = VanillaSourceService.GetDownloadUrls(source, artifact.Url ?? ""),
+        LocalPath = Path.Combine(root, artifact.Path!.Replace('/', Path.DirectorySeparatorChar)),
+        ExpectedSha1 = artifact.Sha1,
+        Size = artifact.Size,
+        DisplayName = Path.GetFileName(artifact.Path!)
+    };
+}
