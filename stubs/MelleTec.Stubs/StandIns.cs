@@ -14,6 +14,10 @@ public static class StandIns
         SignInStub.Register(web);
         ModrinthStub.Register(web);
         TranslateStub.Register(web);
+        LoaderStub.Register(web);
+        // downloads.example serves both the packs and the update feed; each stand-in takes its own paths.
+        web.Map("downloads.example", ctx =>
+            ctx.Request.Path.StartsWithSegments("/update") ? UpdateStub.HandleAsync(ctx) : PackStub.HandleAsync(ctx));
         _web = web;
         return web;
     }

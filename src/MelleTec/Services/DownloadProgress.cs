@@ -1,4 +1,4 @@
-namespace MelleTec.Models;
+namespace MelleTec.Services;
 
 /// <summary>下载进度（字节）。</summary>
 public record DownloadProgress(long ReceivedBytes, long TotalBytes)
