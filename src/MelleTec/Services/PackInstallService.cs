@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using MelleTec.Helpers;
 using MelleTec.Models;
 
 namespace MelleTec.Services;
@@ -100,6 +101,94 @@ public class PackInstallService
         var failed = await DownloadService.Instance.DownloadAllAsync(files, settings.DownloadThreads, progress, ct);
         if (failed.Count > 0)
             throw new IOException($"{failed.Count} 个文件下载失败，例如：{failed[0].DisplayName}");
+    }
+
+    /// <summary>
+    /// 从版本清单（下载源取自设置）找到原版版本，保存 versions/&lt;id&gt;/&lt;id&gt;.json 并下载其全部游戏文件；
+    /// 取消时抛出 OperationCanceledException。
+    /// </summary>
+    public async Task InstallVanillaVersionAsync(string id, Action<string>? onStatus,
+        IProgress<DownloadProgress>? progress, CancellationToken ct = default)
+    {
+        var source = SettingsService.Instance.Load().VanillaDownloadSource;
+        onStatus?.Invoke($"正在获取 {id} 的版本信息...");
+        var manifest = await VanillaSourceService.GetStringWithFallbackAsync(VanillaSourceService.GetManifestUrls(source));
+        var url = VanillaSourceService.FindVersionUrl(manifest, id)
+                  ?? throw new InvalidOperationException($"版本清单中没有 {id}。");
+        var json = await VanillaSourceService.GetStringWithFallbackAsync(VanillaSourceService.GetVersionJsonUrls(source, url));
+        ct.ThrowIfCancellationRequested();
+        var dir = Path.Combine(ConfigService.Instance.VersionsDirectory, id);
+        Directory.CreateDirectory(dir);
+        await File.WriteAllTextAsync(Path.Combine(dir, id + ".json"), json, ct);
+        var version = await VersionParserService.Instance.ParseAsync(id);
+        await DownloadVersionFilesAsync(version, onStatus, progress, ct);
+        onStatus?.Invoke($"{id} 安装完成。");
+        LogService.Instance.Log($"原版 {id} 的游戏文件已就绪。");
+    }
+
+    private const string PackMarkerFile = "melletec-pack.json";
+
+    /// <summary>版本文件夹中有整合包标记（由整合包安装）。</summary>
+    public static bool HasPackMarker(string mcDir, string versionId) =>
+        !string.IsNullOrEmpty(versionId) && File.Exists(Path.Combine(mcDir, "versions", versionId, PackMarkerFile));
+
+    /// <summary>在版本文件夹中写入整合包标记（记录整合包名称）。</summary>
+    public static void WritePackMarker(string mcDir, string versionId, string title)
+    {
+        var dir = Path.Combine(mcDir, "versions", versionId);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, PackMarkerFile), JsonSerializer.Serialize(new { title }, JsonHelper.Options));
+    }
+
+    /// <summary>
+    /// 解压目录（根目录或其中的 .minecraft）恰有一个版本文件夹且另有模组、配置等内容时，按整合包安装为独立版本：
+    /// 版本文件夹复制到 versions/&lt;id&gt;，其余内容放进该版本文件夹，libraries 与 assets 合并到游戏目录，
+    /// 缺少的原版基础版本随即安装；写入整合包标记并返回版本 ID。不是整合包时返回空串。
+    /// </summary>
+    public async Task<string> TryInstallPackAsync(string extractDir, string title)
+    {
+        var root = Directory.Exists(Path.Combine(extractDir, ".minecraft")) ? Path.Combine(extractDir, ".minecraft") : extractDir;
+        var versionsDir = Path.Combine(root, "versions");
+        var versionDirs = Directory.Exists(versionsDir)
+            ? Directory.GetDirectories(versionsDir).Where(d => File.Exists(Path.Combine(d, Path.GetFileName(d) + ".json"))).ToList()
+            : new List<string>();
+        var shared = new[] { "versions", "libraries", "assets" };
+        var content = Directory.EnumerateFileSystemEntries(root)
+            .Where(e => !shared.Contains(Path.GetFileName(e), StringComparer.OrdinalIgnoreCase)).ToList();
+        // Without content of its own to keep apart, an archive is simply merged into .minecraft by the caller.
+        if (versionDirs.Count != 1 || content.Count == 0) return "";
+
+        var id = Path.GetFileName(versionDirs[0]);
+        var mcDir = ConfigService.Instance.MinecraftDirectory;
+        var target = Path.Combine(mcDir, "versions", id);
+        CopyInto(versionDirs[0], target);
+        foreach (var entry in content)
+            CopyInto(entry, Path.Combine(target, Path.GetFileName(entry)));
+        foreach (var dir in shared.Skip(1).Select(d => Path.Combine(root, d)).Where(Directory.Exists))
+            CopyInto(dir, Path.Combine(mcDir, Path.GetFileName(dir)));
+        WritePackMarker(mcDir, id, title);
+        LogService.Instance.Log($"整合包“{title}”已安装为独立版本：{id}");
+
+        var parent = (await JsonHelper.DeserializeFromFileAsync<VersionJson>(Path.Combine(target, id + ".json")))?.InheritsFrom;
+        if (!string.IsNullOrWhiteSpace(parent) && !File.Exists(Path.Combine(mcDir, "versions", parent, parent + ".json")))
+        {
+            LogService.Instance.Log($"整合包需要原版 {parent}，正在安装...");
+            await InstallVanillaVersionAsync(parent, null, null);
+        }
+        return id;
+    }
+
+    /// <summary>复制文件或整个文件夹（覆盖同名文件）。</summary>
+    private static void CopyInto(string source, string dest)
+    {
+        if (File.Exists(source))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            File.Copy(source, dest, true);
+            return;
+        }
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            CopyInto(file, Path.Combine(dest, Path.GetRelativePath(source, file)));
     }
 
     private static DownloadTask ToTask(DownloadArtifact artifact, string root, string source) => new()

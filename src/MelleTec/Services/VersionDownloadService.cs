@@ -172,7 +172,7 @@ public class VersionDownloadService
         // Vanilla branch: route to PackInstallService for official manifest install
         if (version.DownloadUrl.StartsWith("vanilla://", StringComparison.OrdinalIgnoreCase))
         {
-            await PackInstallService.Instance.InstallVanillaVersionAsync(version.Id, onStatus, progress);
+            await PackInstallService.Instance.InstallVanillaVersionAsync(version.Id, onStatus, progress, cancellationToken ?? default);
             // The installed version becomes the current version in the saved config.
             var ownerCfg = await ConfigService.Instance.LoadAsync();
             ownerCfg.GameVersion = version.Id;
@@ -371,6 +371,8 @@ public class VersionDownloadService
                 Directory.CreateDirectory(destDir);
             // Existing files in the game folder are overwritten.
             File.Copy(file, destFile, overwrite: true);
+            // A copy keeps the archive's old timestamp; AutoDetectVersion looks for the version written last.
+            File.SetLastWriteTimeUtc(destFile, DateTime.UtcNow);
         }
     }
 
