@@ -66,10 +66,11 @@ public class ConfigService
         return version;
     }
 
-    /// <summary>识别 versions 中最近写入的版本（合并整合包文件后使用）；没有版本时为 null。</summary>
+    /// <summary>识别 versions 中最近写入的版本文件夹（合并整合包文件后使用）；没有版本时为 null。</summary>
     public string? AutoDetectVersion() =>
+        // The folder's time, not the JSON's: a copied file keeps the archive's old timestamp.
         GetInstalledVersions()
-            .OrderByDescending(id => File.GetLastWriteTimeUtc(Path.Combine(VersionsDirectory, id, id + ".json")))
+            .OrderByDescending(id => Directory.GetLastWriteTimeUtc(Path.Combine(VersionsDirectory, id)))
             .FirstOrDefault();
 
     private string ReadVersionJsonText(string version)

@@ -371,8 +371,6 @@ public class VersionDownloadService
                 Directory.CreateDirectory(destDir);
             // Existing files in the game folder are overwritten.
             File.Copy(file, destFile, overwrite: true);
-            // A copy keeps the archive's old timestamp; AutoDetectVersion looks for the version written last.
-            File.SetLastWriteTimeUtc(destFile, DateTime.UtcNow);
         }
     }
 
