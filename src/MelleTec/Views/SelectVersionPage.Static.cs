@@ -17,7 +17,7 @@ public sealed partial class SelectVersionPage
     /// These brushes are static and shared by every card, so mutating one recolors all cards at
     /// once.
     /// </summary>
-    private static readonly SolidColorBrush SelectedBorderBrush = new(Color.FromArgb(0xE8, 0x79, 0x1E, 0x00));
+    private static readonly SolidColorBrush SelectedBorderBrush = new(Color.FromArgb(0xFF, 0xE8, 0x79, 0x1E));
     private static readonly SolidColorBrush NormalBorderBrush = new(Color.FromArgb(0x22, 0x00, 0x00, 0x00));
     private static readonly SolidColorBrush SelectedBackgroundBrush = new(Color.FromArgb(0x14, 0xE8, 0x79, 0x1E));
     private static readonly SolidColorBrush NormalBackgroundBrush = new(Color.FromArgb(0x0C, 0x00, 0x00, 0x00));
