@@ -27,6 +27,8 @@ public static class TestEnv
     /// <summary>Removes the game folder, settings, config and accounts, and saves the given settings.</summary>
     public static void Reset(Action<LauncherSettings>? configure = null)
     {
+        // AuthService saves accounts without awaiting; let the last test's saves land before the file goes.
+        if (AuthService.Instance.Accounts.Count > 0) Thread.Sleep(300);
         if (Directory.Exists(McDir)) Directory.Delete(McDir, true);
         foreach (var file in new[] { ConfigService.Instance.ConfigPath, AuthService.Instance.AccountsPath })
             File.Delete(file);
