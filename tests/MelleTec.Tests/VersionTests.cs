@@ -127,7 +127,10 @@ public class VersionTests
         var vm = new LogViewModel();
         Assert.Contains(vm.Lines, l => l.EndsWith(before));
 
+        // Other tests' lines may be added on other threads meanwhile, so the new line is watched for as it comes.
+        var added = new TaskCompletionSource();
+        vm.Lines.CollectionChanged += (_, e) => { if (e.NewItems!.Cast<string>().Any(l => l.EndsWith(after))) added.TrySetResult(); };
         LogService.Instance.Log(after);
-        await UntilAsync(() => vm.Lines.ToArray().Any(l => l.EndsWith(after)));
+        await added.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 }
