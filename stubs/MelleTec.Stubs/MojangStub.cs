@@ -38,7 +38,11 @@ public static class MojangStub
 
     /// <summary>The stand-in's bin/java: a shell script that runs the game stand-in reporting <paramref name="javaVersion"/>.</summary>
     public static string GameStandInScript(string javaVersion) =>
-        $"#!/bin/sh\nexec env MELLETEC_STANDIN_JAVA_VERSION={javaVersion} dotnet \"{typeof(MojangStub).Assembly.Location}\" \"$@\"\n";
+        $"#!/bin/sh\nMELLETEC_STANDIN_JAVA_VERSION={javaVersion} exec \"{DotnetHost}\" \"{typeof(MojangStub).Assembly.Location}\" \"$@\"\n";
+
+    // The dotnet host of the running runtime (<root>/shared/Microsoft.NETCore.App/<version>/), so the script needs no PATH.
+    private static readonly string DotnetHost = Path.GetFullPath(Path.Combine(
+        System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "..", "..", "..", "dotnet"));
 
     private static async Task Serve(HttpContext context)
     {

@@ -67,7 +67,10 @@ public sealed class LaunchTests : IDisposable
         JavaPath = java, MinMemoryMB = 512, MaxMemoryMB = 2048, GamePriority = "普通", CheckResources = checkResources
     };
 
-    /// <summary>Launches, waits until the game has printed its lines into the log, ends it; returns its command line.</summary>
+    /// <summary>
+    /// Launches, waits until the game has printed its lines into the log, checks that no second game starts
+    /// meanwhile, ends it; returns its command line.
+    /// </summary>
     private async Task<string[]> RunAsync(LaunchOptions options, bool kill = false)
     {
         File.Delete(Record);
@@ -82,12 +85,28 @@ public sealed class LaunchTests : IDisposable
             _exited = new TaskCompletionSource();
             Assert.True(await Launcher.LaunchAsync(options, CancellationToken.None));
             await printed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.False(await Launcher.LaunchAsync(options, CancellationToken.None));
+            Assert.Equal("游戏正在运行", _statuses[^1]);
         }
         finally { LogService.Instance.LineAdded -= onLine; }
         var args = File.ReadAllLines(Record);
         if (kill) Launcher.KillGame(); else File.WriteAllText(ExitFile, "");
         await _exited.Task.WaitAsync(TimeSpan.FromSeconds(30));
         return args;
+    }
+
+    /// <summary>Runs <paramref name="body"/> with JAVA_HOME and PATH, where Java detection looks, set as given.</summary>
+    private static async Task WithJavaEnvironmentAsync(string? javaHome, string path, Func<Task> body)
+    {
+        var (oldHome, oldPath) = (Environment.GetEnvironmentVariable("JAVA_HOME"), Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("JAVA_HOME", javaHome);
+        Environment.SetEnvironmentVariable("PATH", path);
+        try { await body(); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("JAVA_HOME", oldHome);
+            Environment.SetEnvironmentVariable("PATH", oldPath);
+        }
     }
 
     private static string After(string[] args, string option) => args[Array.IndexOf(args, option) + 1];
@@ -158,7 +177,7 @@ public sealed class LaunchTests : IDisposable
         TestEnv.Reset();
         await InstallAsync("1.20.1");
         var childDir = Path.Combine(TestEnv.McDir, "versions", "1.20.1-child");
-        Directory.CreateDirectory(childDir);
+        Directory.CreateDirectory(Path.Combine(childDir, "mods")); // isolated: the game runs in its own folder
         File.WriteAllText(Path.Combine(childDir, "1.20.1-child.json"), """
             {"id":"1.20.1-child","inheritsFrom":"1.20.1","mainClass":"child.Main",
              "libraries":[{"name":"com.example:child-lib:1.0"}],"arguments":{"game":["--child"]}}
@@ -168,7 +187,8 @@ public sealed class LaunchTests : IDisposable
         Assert.Equal(Lib("com/example/child-lib/1.0/child-lib-1.0.jar"), classpath[0]);
         Assert.Contains(Lib("com/mojang/brigadier/1.1.8/brigadier-1.1.8.jar"), classpath);
         Assert.Equal(Path.Combine(TestEnv.McDir, "versions", "1.20.1", "1.20.1.jar"), classpath[^1]);
-        Assert.Equal(("child.Main", "1.20.1-child", "--child"), (After(args, "-Xmx2048M"), After(args, "--version"), args[^1]));
+        Assert.Equal(("child.Main", "1.20.1-child", childDir, "--child"),
+            (After(args, "-Xmx2048M"), After(args, "--version"), After(args, "--gameDir"), args[^1]));
 
         await InstallAsync("1.12.2");
         args = await RunAsync(Options("1.12.2", StandInJava("1.8.0_51")));
@@ -181,6 +201,17 @@ public sealed class LaunchTests : IDisposable
             (After(args, "--username"), After(args, "--version"), After(args, "--assetIndex"), After(args, "--userType")));
         Assert.DoesNotContain(args, a => a.Contains("${"));
         Assert.True(File.Exists(Path.Combine(natives, "liblwjgl.so")));
+
+        // A child with JVM arguments of its own on an old-style parent still gets the classpath.
+        var legacyDir = Path.Combine(TestEnv.McDir, "versions", "legacy-child");
+        Directory.CreateDirectory(legacyDir);
+        File.WriteAllText(Path.Combine(legacyDir, "legacy-child.json"), """
+            {"id":"legacy-child","inheritsFrom":"1.12.2","mainClass":"net.fabricmc.loader.impl.launch.knot.KnotClient",
+             "arguments":{"jvm":["-DFabricMcEmu= net.minecraft.client.main.Main "]}}
+            """);
+        args = await RunAsync(Options("legacy-child", StandInJava("1.8.0_51")));
+        Assert.StartsWith("-Djava.library.path=", args[0]);
+        Assert.Equal(("-cp", 3, "-DFabricMcEmu= net.minecraft.client.main.Main "), (args[1], Classpath(args).Length, args[3]));
     }
 
     [Fact]
@@ -190,17 +221,29 @@ public sealed class LaunchTests : IDisposable
         await InstallAsync("1.20.1");
         // Java 8 answers -version but is below the version's 17, and it cannot run the game.
         var java8 = Script("old", "#!/bin/sh\necho 'java version \"1.8.0_51\"' >&2\n");
-        var before = TestEnv.Web.RequestLog.Count;
-        await RunAsync(Options("1.20.1", java8), kill: true);
-        var runtimeJava = Path.Combine(TestEnv.McDir, "runtime", "java-runtime-gamma", "bin", "java");
-        Assert.True(File.GetUnixFileMode(runtimeJava).HasFlag(UnixFileMode.UserExecute));
-        Assert.Contains(TestEnv.Web.RequestLog.Skip(before), r => r.Contains("java-runtime") && r.EndsWith("all.json"));
-        Assert.Equal(new[] { true, false }, _running);
+        // No Java is detected on PATH or JAVA_HOME either.
+        await WithJavaEnvironmentAsync(null, "", async () =>
+        {
+            var before = TestEnv.Web.RequestLog.Count;
+            await RunAsync(Options("1.20.1", java8), kill: true);
+            var runtimeJava = Path.Combine(TestEnv.McDir, "runtime", "java-runtime-gamma", "bin", "java");
+            Assert.True(File.GetUnixFileMode(runtimeJava).HasFlag(UnixFileMode.UserExecute));
+            Assert.Contains(TestEnv.Web.RequestLog.Skip(before), r => r.Contains("java-runtime") && r.EndsWith("all.json"));
+            Assert.Equal(new[] { true, false }, _running);
 
-        // A runtime already in place is reused; a Java that is not there at all takes the same way.
-        before = TestEnv.Web.RequestLog.Count;
-        await RunAsync(Options("1.20.1", Path.Combine(TestEnv.McDir, "no-java", "java")));
-        Assert.DoesNotContain(TestEnv.Web.RequestLog.Skip(before), r => r.EndsWith("all.json"));
+            // A runtime already in place is reused; a Java that is not there at all takes the same way.
+            before = TestEnv.Web.RequestLog.Count;
+            await RunAsync(Options("1.20.1", Path.Combine(TestEnv.McDir, "no-java", "java")));
+            Assert.DoesNotContain(TestEnv.Web.RequestLog.Skip(before), r => r.EndsWith("all.json"));
+
+            // A detected Java that meets the version comes before the runtime folder and a download.
+            Directory.Delete(Path.Combine(TestEnv.McDir, "runtime"), true);
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(StandInJava("17.0.8")));
+            before = TestEnv.Web.RequestLog.Count;
+            await RunAsync(Options("1.20.1", java8));
+            Assert.DoesNotContain(TestEnv.Web.RequestLog.Skip(before), r => r.EndsWith("all.json"));
+            Assert.False(Directory.Exists(Path.Combine(TestEnv.McDir, "runtime")));
+        });
 
         // Cancelled before the game starts: false, no process.
         _running.Clear();
@@ -223,20 +266,12 @@ public sealed class LaunchTests : IDisposable
         Directory.CreateDirectory(broken);
         File.Copy(StandInJava("17.0.8"), Path.Combine(runtime, "java"));
         File.Copy(Script("broken", "#!/bin/sh\nexit 1\n"), Path.Combine(broken, "java"));
-        var (oldHome, oldPath) = (Environment.GetEnvironmentVariable("JAVA_HOME"), Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("JAVA_HOME", home);
-        Environment.SetEnvironmentVariable("PATH", runtime + Path.PathSeparator + oldPath);
-        try
+        await WithJavaEnvironmentAsync(home, runtime + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"), async () =>
         {
             var found = await JavaService.Instance.DetectAsync();
             Assert.Contains(found, j => j.Path == Path.Combine(home, "bin", "java") && j.Version == "8.0.51");
             Assert.Single(found, j => j.Path == Path.Combine(runtime, "java") && j.Version == "17.0.8");
             Assert.DoesNotContain(found, j => j.Path.StartsWith(broken));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("JAVA_HOME", oldHome);
-            Environment.SetEnvironmentVariable("PATH", oldPath);
-        }
+        });
     }
 }

@@ -310,6 +310,7 @@ public class MainViewModel : ViewModelBase
     /// <summary>刷新版本标签（Loader / Java / Mod）——优先复用已落盘信息，失败就地容错。</summary>
     private async Task RefreshVersionTagsAsync()
     {
+        LoaderTagText = ModTagText = JavaTagText = "";
         var version = GameVersion;
         // Skipped when no version is configured or loading failed, since "未知" is the fallback
         // placeholder and not a real version ID.
