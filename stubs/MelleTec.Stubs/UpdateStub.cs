@@ -1,7 +1,7 @@
 // Stand-in for downloads.example's launcher update feed and installer (paths under /update/).
 // The feed offers LatestVersion with the SHA-1 computed from the installer it serves; ServeWrongHash
-// makes it announce the hash of other bytes. The installer is a script that exits 0 at once
-// (a .cmd on Windows, a #!/bin/sh script elsewhere).
+// makes it announce the hash of other bytes. The installer is a script that creates the file named by
+// MELLETEC_INSTALLER_MARK, when set, and exits 0 (a .cmd on Windows, a #!/bin/sh script elsewhere).
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
 
@@ -16,8 +16,8 @@ public static class UpdateStub
     public static bool ServeWrongHash { get; set; }
 
     private static readonly (string Extension, byte[] Bytes) Installer = OperatingSystem.IsWindows()
-        ? (".cmd", "@exit /b 0\r\n"u8.ToArray())
-        : (".sh", "#!/bin/sh\nexit 0\n"u8.ToArray());
+        ? (".cmd", "@if defined MELLETEC_INSTALLER_MARK type nul > \"%MELLETEC_INSTALLER_MARK%\"\r\n@exit /b 0\r\n"u8.ToArray())
+        : (".sh", "#!/bin/sh\n[ -z \"$MELLETEC_INSTALLER_MARK\" ] || : > \"$MELLETEC_INSTALLER_MARK\"\nexit 0\n"u8.ToArray());
 
     private static string InstallerName => $"MelleTec-Setup-{LatestVersion}{Installer.Extension}";
 

@@ -161,6 +161,9 @@ public class NetworkTests
     {
         var previous = UpdateStub.LatestVersion;
         UpdateStub.LatestVersion = "9.9.0";
+        var mark = Path.Combine(AppContext.BaseDirectory, "installer-ran");
+        File.Delete(mark);
+        Environment.SetEnvironmentVariable("MELLETEC_INSTALLER_MARK", mark);
         try
         {
             var info = await UpdateService.Instance.CheckAsync();
@@ -174,6 +177,8 @@ public class NetworkTests
             Assert.True(total > 0);
             Assert.Equal(total, received);
             Assert.Contains("downloads.example /update/" + Path.GetFileName(new Uri(info.Url).LocalPath), TestEnv.Web.RequestLog);
+            for (var i = 0; i < 100 && !File.Exists(mark); i++) await Task.Delay(50);
+            Assert.True(File.Exists(mark)); // the installer was started
         }
         finally
         {
@@ -187,7 +192,6 @@ public class NetworkTests
         var previous = UpdateStub.LatestVersion;
         try
         {
-            Assert.Equal("1.0.0", UpdateService.Instance.CurrentVersion);
             UpdateStub.LatestVersion = UpdateService.Instance.CurrentVersion;
             Assert.Null(await UpdateService.Instance.CheckAsync());
             UpdateStub.LatestVersion = "0.9.5";

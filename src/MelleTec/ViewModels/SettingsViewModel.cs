@@ -270,11 +270,10 @@ public class SettingsViewModel : ViewModelBase
                         if (!savedJavaInvalid)
                         {
                             // 保存路径存在但检测列表里没有对应版本 → 仍优先保留用户配置
-                            var first = DetectedJavaList.FirstOrDefault();
                             // The saved path still exists on disk but is not among the detected
-                            // runtimes, so the first detected entry is shown while the saved path
-                            // in settings is left as it was, since auto-save is suppressed here.
-                            SelectedJava = first;
+                            // runtimes, so it is added as the manual entry and selected; auto-save
+                            // is suppressed, so settings are left as they were.
+                            SetManualJavaPath(settings.JavaPath);
                             _suppressAutoSave = false;
                         }
                         else
@@ -317,9 +316,11 @@ public class SettingsViewModel : ViewModelBase
         // 如果之前未手动选，优先选记忆中的路径
         var saved = _settingsService.Load().JavaPath;
         _suppressAutoSave = true;
-        // Prefers the entry matching the stored path case-insensitively, else the first entry,
-        // else null when nothing was found; suppression keeps this automatic choice from saving.
-        SelectedJava = DetectedJavaList.FirstOrDefault(j =>
+        // A stored path that exists is selected, added as the manual entry when detection did not
+        // list it; else the first entry, else null when nothing was found. Suppression keeps this
+        // automatic choice from saving.
+        if (System.IO.File.Exists(saved)) SetManualJavaPath(saved);
+        else SelectedJava = DetectedJavaList.FirstOrDefault(j =>
                            string.Equals(j.Path, saved, System.StringComparison.OrdinalIgnoreCase))
                        ?? DetectedJavaList.FirstOrDefault();
         _suppressAutoSave = false;
