@@ -57,8 +57,8 @@ public class InstallTests
         using var cts = new CancellationTokenSource();
         var entry = new DownloadableVersion { Id = "1.20.1", DownloadUrl = "vanilla://1.20.1" };
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            Downloads.DownloadVersionAsync(entry, new SyncProgress(_ => cts.Cancel()), cts.Token));
-        Assert.False(File.Exists(Path.Combine(McDir, "versions", "1.20.1", "1.20.1.jar")));
+            Downloads.DownloadVersionAsync(entry, new SyncProgress(p => { if (p.ReceivedBytes > 0) cts.Cancel(); }), cts.Token));
+        Assert.False(Directory.Exists(Path.Combine(McDir, "versions", "1.20.1")));
         Assert.Null(await CurrentVersion());
     }
 

@@ -105,7 +105,7 @@ public class PackInstallService
 
     /// <summary>
     /// 从版本清单（下载源取自设置）找到原版版本，保存 versions/&lt;id&gt;/&lt;id&gt;.json 并下载其全部游戏文件；
-    /// 取消时抛出 OperationCanceledException。
+    /// 取消或下载失败时删除本次新建的版本文件夹，取消时抛出 OperationCanceledException。
     /// </summary>
     public async Task InstallVanillaVersionAsync(string id, Action<string>? onStatus,
         IProgress<DownloadProgress>? progress, CancellationToken ct = default)
@@ -118,10 +118,19 @@ public class PackInstallService
         var json = await VanillaSourceService.GetStringWithFallbackAsync(VanillaSourceService.GetVersionJsonUrls(source, url));
         ct.ThrowIfCancellationRequested();
         var dir = Path.Combine(ConfigService.Instance.VersionsDirectory, id);
+        var created = !Directory.Exists(dir);
         Directory.CreateDirectory(dir);
-        await File.WriteAllTextAsync(Path.Combine(dir, id + ".json"), json, ct);
-        var version = await VersionParserService.Instance.ParseAsync(id);
-        await DownloadVersionFilesAsync(version, onStatus, progress, ct);
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(dir, id + ".json"), json, ct);
+            var version = await VersionParserService.Instance.ParseAsync(id);
+            await DownloadVersionFilesAsync(version, onStatus, progress, ct);
+        }
+        catch when (created)
+        {
+            Directory.Delete(dir, true);
+            throw;
+        }
         onStatus?.Invoke($"{id} 安装完成。");
         LogService.Instance.Log($"原版 {id} 的游戏文件已就绪。");
     }
