@@ -145,6 +145,7 @@ public class InstallTests
         Assert.Contains(version.Libraries!, l => l.Name.StartsWith("org.lwjgl:lwjgl:"));
         Assert.True(File.Exists(Path.Combine(McDir, "libraries", "net", "fabricmc", "fabric-loader", "0.16.14", "fabric-loader-0.16.14.jar")));
         Assert.True(File.Exists(Path.Combine(McDir, "versions", "1.20.1", "1.20.1.jar")));
+        Assert.Equal("Quilt", ConfigService.Instance.GetVersionLoaderLabel(await LoaderService.Instance.InstallAsync("1.20.1", "quilt", "0.29.2")));
     }
 
     [Fact]

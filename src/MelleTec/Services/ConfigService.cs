@@ -43,10 +43,10 @@ public class ConfigService
     public string GetVersionLoaderLabel(string version)
     {
         var text = ReadVersionJsonText(version).ToLowerInvariant();
-        // NeoForge's libraries also mention forge, so it is checked first.
+        // NeoForge's libraries also mention forge, and Quilt's name Fabric's intermediary, so both are checked first.
         if (text.Contains("net.neoforged")) return "NeoForge";
-        if (text.Contains("net.fabricmc")) return "Fabric";
         if (text.Contains("org.quiltmc")) return "Quilt";
+        if (text.Contains("net.fabricmc")) return "Fabric";
         if (text.Contains("net.minecraftforge")) return "Forge";
         return "原版";
     }
