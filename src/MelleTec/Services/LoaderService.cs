@@ -138,12 +138,14 @@ public class LoaderService
         return xml.Descendants("version").Select(v => v.Value.Trim()).ToList();
     }
 
-    /// <summary>NeoForge 版本对应的游戏版本："20.4.190" → "1.20.4"，"21.0.167" → "1.21"。</summary>
+    /// <summary>NeoForge 版本对应的游戏版本："20.4.190" → "1.20.4"，"21.0.167" → "1.21"，"26.1.1.2-beta" → "26.1.1"，"26.2.0.3-beta" → "26.2"。</summary>
     private static string NeoForgeGameVersion(string version)
     {
         var parts = version.Split('.');
         if (parts.Length < 3) return "";
-        return parts[1] == "0" ? $"1.{parts[0]}" : $"1.{parts[0]}.{parts[1]}";
+        // From Minecraft 26.1 on, builds have four numbers, "<year>.<drop>.<hotfix>.<build>".
+        var (game, last) = parts.Length > 3 ? ($"{parts[0]}.{parts[1]}", parts[2]) : ($"1.{parts[0]}", parts[1]);
+        return last == "0" ? game : $"{game}.{last}";
     }
 
     /// <summary>版本号中 "-" 或 "+" 之前的各段数字，用于排序。</summary>
