@@ -19,12 +19,13 @@ public static class LoaderStub
 
     // Loader builds, newest first, and the game versions (of those the Mojang stand-in serves) each supports.
     private static readonly string[] FabricLoaders = ["0.19.5", "0.16.14", "0.16.9", "0.15.11"];
-    private static readonly string[] FabricGames = ["23w31a", "1.20.1"];
+    private static readonly string[] FabricGames = ["26.2", "23w31a", "1.20.1"];
     private static readonly string[] QuiltLoaders = ["0.29.2", "0.26.4"];
     private static readonly string[] QuiltGames = ["1.20.1"];
     // As the real metadata lists them: oldest first.
     private static readonly string[] ForgeVersions = ["1.12.2-14.23.5.2860", "1.20.1-47.2.3", "1.20.1-47.2.20", "1.20.1-47.3.0", "1.20.4-49.0.30"];
-    private static readonly string[] NeoForgeVersions = ["20.4.190", "20.4.237", "21.0.167", "21.1.77"];
+    private static readonly (string Build, string Game)[] NeoForgeVersions =
+        { ("20.4.190", "1.20.4"), ("20.4.237", "1.20.4"), ("21.0.167", "1.21"), ("21.1.77", "1.21.1"), ("26.2.0.3-beta", "26.2") };
 
     private static readonly DateTimeOffset ZipTime = new(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
     private static readonly Dictionary<string, byte[]> Files = new(StringComparer.Ordinal);
@@ -132,11 +133,9 @@ public static class LoaderStub
             AddInstaller(ForgeMaven + $"net/minecraftforge/forge/{full}/forge-{full}-installer.jar", $"{game}-forge-{full[(game.Length + 1)..]}",
                 game, ForgeMaven, $"net.minecraftforge:fmlloader:{full}", ["--fml.forgeVersion", full[(game.Length + 1)..], "--fml.mcVersion", game]);
         }
-        AddMetadata(NeoForgeMaven + "net/neoforged/neoforge/", "net.neoforged", "neoforge", NeoForgeVersions);
-        foreach (var version in NeoForgeVersions)
+        AddMetadata(NeoForgeMaven + "net/neoforged/neoforge/", "net.neoforged", "neoforge", NeoForgeVersions.Select(v => v.Build).ToArray());
+        foreach (var (version, game) in NeoForgeVersions)
         {
-            var numbers = version.Split('.');
-            var game = numbers[1] == "0" ? $"1.{numbers[0]}" : $"1.{numbers[0]}.{numbers[1]}";
             AddInstaller(NeoForgeMaven + $"net/neoforged/neoforge/{version}/neoforge-{version}-installer.jar", $"neoforge-{version}",
                 game, NeoForgeMaven, $"net.neoforged.fancymodloader:loader:{version}", ["--fml.neoForgeVersion", version, "--fml.mcVersion", game]);
         }

@@ -1,5 +1,5 @@
 // Stand-in for downloads.example's pack downloads (paths under /releases/): the built-in pack archive, a Fabric
-// pack for 26.2 whose version inherits 1.20.1 (a game version the Mojang stand-in serves), with a mod, a config
+// pack whose version inherits 26.2 (a game version the Mojang stand-in serves), with a mod, a config
 // file and its loader library; and plain.zip, a client archive with just a version folder, to be merged into
 // .minecraft. Both zips are built at start.
 using System.Text;
@@ -38,7 +38,7 @@ public static class PackStub
 
     private static byte[] PackProfile()
     {
-        var profile = LoaderStub.Profile("fabric", "1.20.1", "0.19.5");
+        var profile = LoaderStub.Profile("fabric", "26.2", "0.19.5");
         profile["id"] = "26.2-fabric-0.19.5";
         return Encoding.UTF8.GetBytes(profile.ToJsonString());
     }

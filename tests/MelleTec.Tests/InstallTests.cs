@@ -79,8 +79,8 @@ public class InstallTests
         Assert.False(Directory.Exists(Path.Combine(McDir, "mods")));
         Assert.True(File.Exists(Path.Combine(McDir, "libraries", "net", "fabricmc", "fabric-loader", "0.19.5", "fabric-loader-0.19.5.jar")));
         // The vanilla version it inherits was installed with it.
-        Assert.True(File.Exists(Path.Combine(McDir, "versions", "1.20.1", "1.20.1.jar")));
-        Assert.Equal("net.minecraft.client.main.Main", (await VersionParserService.Instance.ParseAsync("1.20.1")).MainClass);
+        Assert.True(File.Exists(Path.Combine(McDir, "versions", "26.2", "26.2.jar")));
+        Assert.Equal("net.minecraft.client.main.Main", (await VersionParserService.Instance.ParseAsync("26.2")).MainClass);
         Assert.True((await Downloads.GetVersionListAsync()).Single(v => v.Title == entry.Title).Installed);
     }
 
@@ -163,6 +163,10 @@ public class InstallTests
         Assert.Equal("1.20.1", (await VersionParserService.Instance.ParseAsync(id)).InheritsFrom);
         // Installed again, no new folder appears: the id comes from the installer's version.json.
         Assert.Equal(id, await LoaderService.Instance.InstallAsync("1.20.1", "forge", "47.3.0"));
+        // A year-numbered NeoForge build, found by the game version it is for, installs with that game.
+        var neoForge = (await LoaderService.Instance.GetLoaderVersionsAsync("26.2", "neoforge")).Single();
+        Assert.Equal("neoforge-" + neoForge, await LoaderService.Instance.InstallAsync("26.2", "neoforge", neoForge));
+        Assert.True(File.Exists(Path.Combine(McDir, "versions", "26.2", "26.2.jar")));
 
         TestEnv.Reset(s => { s.VanillaDownloadSource = "mojang"; s.JavaPath = "/bin/false"; });
         await Assert.ThrowsAsync<InvalidOperationException>(() => LoaderService.Instance.InstallAsync("1.20.1", "forge", "47.3.0"));
