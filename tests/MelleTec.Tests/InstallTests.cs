@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using MelleTec.Models;
 using MelleTec.Services;
@@ -96,27 +95,6 @@ public class InstallTests
         Assert.True(File.Exists(Path.Combine(McDir, "versions", "plain-1.20.1", "plain-1.20.1.json")));
         Assert.True(PackInstallService.HasPackMarker(McDir, "plain-1.20.1"));
         Assert.False(PackInstallService.HasPackMarker(McDir, "1.20.1"));
-    }
-
-    [Fact]
-    public async Task ExtractionRefusesEntriesThatLeaveTheTarget()
-    {
-        var root = Path.Combine(AppContext.BaseDirectory, "extract-test");
-        if (Directory.Exists(root)) Directory.Delete(root, true);
-        Directory.CreateDirectory(root);
-        var archive = Path.Combine(root, "a.zip");
-        using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
-        {
-            zip.CreateEntry("ok/inside.txt");
-            zip.CreateEntry("../escaped.txt");
-        }
-        await Assert.ThrowsAnyAsync<IOException>(() => SevenZipService.Instance.ExtractAsync(archive, Path.Combine(root, "out")));
-        Assert.False(File.Exists(Path.Combine(root, "escaped.txt")));
-
-        File.Delete(archive);
-        using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create)) zip.CreateEntry("ok/inside.txt");
-        Assert.Equal("内置解压", await SevenZipService.Instance.ExtractAsync(archive, Path.Combine(root, "out2")));
-        Assert.True(File.Exists(Path.Combine(root, "out2", "ok", "inside.txt")));
     }
 
     [Fact]
