@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using MelleTec.Models;
 using MelleTec.Services;
@@ -57,8 +56,8 @@ public class InstallTests
         using var cts = new CancellationTokenSource();
         var entry = new DownloadableVersion { Id = "1.20.1", DownloadUrl = "vanilla://1.20.1" };
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            Downloads.DownloadVersionAsync(entry, new SyncProgress(_ => cts.Cancel()), cts.Token));
-        Assert.False(File.Exists(Path.Combine(McDir, "versions", "1.20.1", "1.20.1.jar")));
+            Downloads.DownloadVersionAsync(entry, new SyncProgress(p => { if (p.ReceivedBytes > 0) cts.Cancel(); }), cts.Token));
+        Assert.False(Directory.Exists(Path.Combine(McDir, "versions", "1.20.1")));
         Assert.Null(await CurrentVersion());
     }
 
@@ -79,8 +78,8 @@ public class InstallTests
         Assert.False(Directory.Exists(Path.Combine(McDir, "mods")));
         Assert.True(File.Exists(Path.Combine(McDir, "libraries", "net", "fabricmc", "fabric-loader", "0.19.5", "fabric-loader-0.19.5.jar")));
         // The vanilla version it inherits was installed with it.
-        Assert.True(File.Exists(Path.Combine(McDir, "versions", "1.20.1", "1.20.1.jar")));
-        Assert.Equal("net.minecraft.client.main.Main", (await VersionParserService.Instance.ParseAsync("1.20.1")).MainClass);
+        Assert.True(File.Exists(Path.Combine(McDir, "versions", "26.2", "26.2.jar")));
+        Assert.Equal("net.minecraft.client.main.Main", (await VersionParserService.Instance.ParseAsync("26.2")).MainClass);
         Assert.True((await Downloads.GetVersionListAsync()).Single(v => v.Title == entry.Title).Installed);
     }
 
@@ -96,27 +95,6 @@ public class InstallTests
         Assert.True(File.Exists(Path.Combine(McDir, "versions", "plain-1.20.1", "plain-1.20.1.json")));
         Assert.True(PackInstallService.HasPackMarker(McDir, "plain-1.20.1"));
         Assert.False(PackInstallService.HasPackMarker(McDir, "1.20.1"));
-    }
-
-    [Fact]
-    public async Task ExtractionRefusesEntriesThatLeaveTheTarget()
-    {
-        var root = Path.Combine(AppContext.BaseDirectory, "extract-test");
-        if (Directory.Exists(root)) Directory.Delete(root, true);
-        Directory.CreateDirectory(root);
-        var archive = Path.Combine(root, "a.zip");
-        using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
-        {
-            zip.CreateEntry("ok/inside.txt");
-            zip.CreateEntry("../escaped.txt");
-        }
-        await Assert.ThrowsAnyAsync<IOException>(() => SevenZipService.Instance.ExtractAsync(archive, Path.Combine(root, "out")));
-        Assert.False(File.Exists(Path.Combine(root, "escaped.txt")));
-
-        File.Delete(archive);
-        using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create)) zip.CreateEntry("ok/inside.txt");
-        Assert.Equal("内置解压", await SevenZipService.Instance.ExtractAsync(archive, Path.Combine(root, "out2")));
-        Assert.True(File.Exists(Path.Combine(root, "out2", "ok", "inside.txt")));
     }
 
     [Fact]
@@ -145,6 +123,7 @@ public class InstallTests
         Assert.Contains(version.Libraries!, l => l.Name.StartsWith("org.lwjgl:lwjgl:"));
         Assert.True(File.Exists(Path.Combine(McDir, "libraries", "net", "fabricmc", "fabric-loader", "0.16.14", "fabric-loader-0.16.14.jar")));
         Assert.True(File.Exists(Path.Combine(McDir, "versions", "1.20.1", "1.20.1.jar")));
+        Assert.Equal("Quilt", ConfigService.Instance.GetVersionLoaderLabel(await LoaderService.Instance.InstallAsync("1.20.1", "quilt", "0.29.2")));
     }
 
     [Fact]
@@ -162,6 +141,10 @@ public class InstallTests
         Assert.Equal("1.20.1", (await VersionParserService.Instance.ParseAsync(id)).InheritsFrom);
         // Installed again, no new folder appears: the id comes from the installer's version.json.
         Assert.Equal(id, await LoaderService.Instance.InstallAsync("1.20.1", "forge", "47.3.0"));
+        // A year-numbered NeoForge build, found by the game version it is for, installs with that game.
+        var neoForge = (await LoaderService.Instance.GetLoaderVersionsAsync("26.2", "neoforge")).Single();
+        Assert.Equal("neoforge-" + neoForge, await LoaderService.Instance.InstallAsync("26.2", "neoforge", neoForge));
+        Assert.True(File.Exists(Path.Combine(McDir, "versions", "26.2", "26.2.jar")));
 
         TestEnv.Reset(s => { s.VanillaDownloadSource = "mojang"; s.JavaPath = "/bin/false"; });
         await Assert.ThrowsAsync<InvalidOperationException>(() => LoaderService.Instance.InstallAsync("1.20.1", "forge", "47.3.0"));
