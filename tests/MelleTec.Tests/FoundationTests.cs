@@ -122,9 +122,4 @@ public class FoundationTests
         cts.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => DownloadService.Instance.DownloadOneAsync(task, null, cts.Token));
     }
-
-    private sealed class SyncProgress(Action<DownloadProgress> report) : IProgress<DownloadProgress>
-    {
-        public void Report(DownloadProgress value) => report(value);
-    }
 }

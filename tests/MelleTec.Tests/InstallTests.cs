@@ -11,11 +11,6 @@ public class InstallTests
     private static readonly VersionDownloadService Downloads = VersionDownloadService.Instance;
     private static string McDir => TestEnv.McDir;
 
-    private sealed class SyncProgress(Action<DownloadProgress> report) : IProgress<DownloadProgress>
-    {
-        public void Report(DownloadProgress value) => report(value);
-    }
-
     private static async Task<string?> CurrentVersion() => (await ConfigService.Instance.LoadAsync()).GameVersion;
 
     private static List<string> RequestsSince(int start) => TestEnv.Web.RequestLog.Skip(start).ToList();

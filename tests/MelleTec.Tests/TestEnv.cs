@@ -40,3 +40,9 @@ public static class TestEnv
         AuthService.Instance.LoadAsync().GetAwaiter().GetResult();
     }
 }
+
+/// <summary>Reports progress on the reporting thread, as it comes (Progress&lt;T&gt; would post it later).</summary>
+internal sealed class SyncProgress(Action<DownloadProgress> report) : IProgress<DownloadProgress>
+{
+    public void Report(DownloadProgress value) => report(value);
+}
