@@ -129,7 +129,7 @@ namespace MelleTec
             // Setting SelectedItem to the item already selected raises no SelectionChanged, so the
             // frame is navigated directly to reload that page.
             if (NavView.SelectedItem == item)
-                NavigateFrame(tag);
+                NavigateFrame((string)item.Tag);
             else
                 NavView.SelectedItem = item; // 触发 SelectionChanged -> NavigateFrame
         }

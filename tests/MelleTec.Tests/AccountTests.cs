@@ -44,6 +44,15 @@ public class AccountTests
         var loaded = Assert.Single(Auth.Accounts);
         Assert.Same(loaded, Auth.CurrentAccount);
         Assert.Equal((alex.Id, "Alex", alex.Uuid, AccountType.Offline), (loaded.Id, loaded.PlayerName, loaded.Uuid, loaded.Type));
+
+        // A file that cannot be read loads no account and is kept as accounts.json.bak before a save replaces it.
+        await File.WriteAllTextAsync(Auth.AccountsPath, "{ damaged");
+        await Auth.LoadAsync();
+        Assert.Empty(Auth.Accounts);
+        Auth.CreateOfflineAccount("Steve");
+        await Auth.SaveAsync();
+        Assert.Equal("{ damaged", await File.ReadAllTextAsync(Auth.AccountsPath + ".bak"));
+        File.Delete(Auth.AccountsPath + ".bak");
     }
 
     [Fact]

@@ -27,10 +27,9 @@ public static class TestEnv
     /// <summary>Removes the game folder, settings, config and accounts, and saves the given settings.</summary>
     public static void Reset(Action<LauncherSettings>? configure = null)
     {
-        // AuthService saves accounts without awaiting, each through a temporary file made before the save
-        // returns; let the last test's saves land before the file goes.
-        var accounts = AuthService.Instance.AccountsPath;
-        while (Directory.EnumerateFiles(Path.GetDirectoryName(accounts)!, Path.GetFileName(accounts) + ".*.tmp").Any()) Thread.Sleep(20);
+        // AuthService saves accounts without awaiting, one after another; a save of its own waits its
+        // turn, so the last test's saves land before the file goes.
+        AuthService.Instance.SaveAsync().GetAwaiter().GetResult();
         if (Directory.Exists(McDir)) Directory.Delete(McDir, true);
         foreach (var file in new[] { ConfigService.Instance.ConfigPath, AuthService.Instance.AccountsPath })
             File.Delete(file);

@@ -40,6 +40,19 @@ public class VersionTests
 
     private static async Task<string?> CurrentAsync() => (await ConfigService.Instance.LoadAsync()).GameVersion;
 
+    /// <summary>Runs each posted callback on the thread pool with Inside set, as a UI thread runs its own.</summary>
+    private sealed class MarkingContext : SynchronizationContext
+    {
+        [ThreadStatic] public static bool Inside;
+
+        public override void Post(SendOrPostCallback d, object? state) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            SetSynchronizationContext(this);
+            Inside = true;
+            try { d(state); } finally { Inside = false; }
+        });
+    }
+
     [Fact]
     public async Task SelectPageListsInstalledVersionsWithLoaderGameVersionModsAndCurrentMark()
     {
@@ -104,7 +117,13 @@ public class VersionTests
         TestEnv.Reset();
         WriteVersion("1.20.1", """{"id":"1.20.1","mainClass":"m","javaVersion":{"majorVersion":17}}""", "a.jar", "b.jar");
         var vm = new VersionManageViewModel();
-        await vm.LoadAsync("1.20.1");
+        // The page binds the view model, so every change of a load is raised in the context that started it.
+        var outside = new List<string?>();
+        vm.PropertyChanged += (_, e) => { if (!MarkingContext.Inside) lock (outside) outside.Add(e.PropertyName); };
+        var load = new TaskCompletionSource<Task>();
+        new MarkingContext().Post(_ => load.SetResult(vm.LoadAsync("1.20.1")), null);
+        await await load.Task;
+        Assert.Empty(outside);
         Assert.Equal((false, "设为当前版本", "2 个", "Java 17+"), (vm.IsCurrent, vm.SetCurrentButtonText, vm.ModsText, vm.JavaText));
 
         Assert.True(await vm.SetCurrentAsync());

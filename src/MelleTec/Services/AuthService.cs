@@ -40,11 +40,13 @@ public class AuthService
     public List<Account> Accounts { get; private set; } = new();
     public Account? CurrentAccount { get; private set; }
     public event Action? AccountsChanged;
+    private readonly SemaphoreSlim _saveLock = new(1, 1);
 
     public async Task LoadAsync()
     {
         // A missing file and a file that cannot be read both leave an empty list with no current
-        // account; a damaged file is then overwritten by the next save.
+        // account; a file that cannot be read is first copied to accounts.json.bak, since the next
+        // save replaces it.
         if (!File.Exists(AccountsPath)) { Accounts = new(); CurrentAccount = null; return; }
         try
         {
@@ -55,15 +57,31 @@ public class AuthService
             // becomes null rather than the first entry.
             CurrentAccount = Accounts.FirstOrDefault(a => a.Id == currentId);
         }
-        catch { Accounts = new(); CurrentAccount = null; }
+        catch (Exception ex)
+        {
+            Accounts = new(); CurrentAccount = null;
+            LogService.Instance.Log("读取账户文件失败：" + ex.Message);
+            File.Copy(AccountsPath, AccountsPath + ".bak", overwrite: true);
+        }
     }
 
     public async Task SaveAsync()
     {
         // Only the current account's ID is stored, and LoadAsync matches it back to the loaded
         // list by Id.
-        var stored = new StoredAccounts(Accounts, CurrentAccount?.Id);
-        await JsonHelper.SerializeToFileAsync(AccountsPath, stored);
+        // The list is copied at the call, and writes take turns, so a later change is never
+        // overwritten by an earlier save that finishes after it.
+        var stored = new StoredAccounts(Accounts.ToList(), CurrentAccount?.Id);
+        await _saveLock.WaitAsync();
+        try { await JsonHelper.SerializeToFileAsync(AccountsPath, stored); }
+        finally { _saveLock.Release(); }
+    }
+
+    /// <summary>不等待的保存：失败写入日志。</summary>
+    private async Task SaveInBackgroundAsync()
+    {
+        try { await SaveAsync(); }
+        catch (Exception ex) { LogService.Instance.Log("保存账户失败：" + ex.Message); }
     }
 
     // ========== Microsoft 登录（设备码流程 / Device Code Flow）==========
@@ -136,9 +154,13 @@ public class AuthService
             switch (err)
             {
                 case "authorization_pending":
-                    // Only "authorization_pending" keeps the loop going; every other error code
-                    // ends the login with an exception, so nothing is added to the account list.
+                    // Only "authorization_pending" and "slow_down" keep the loop going; every other
+                    // error code ends the login with an exception, so nothing is added to the
+                    // account list.
                     continue;                           // 用户尚未授权，继续轮询
+                case "slow_down":
+                    interval += 5;                      // 服务器要求放慢轮询
+                    continue;
                 case "authorization_declined":
                     throw new InvalidOperationException("用户拒绝了授权。");
                 case "expired_token":
@@ -248,9 +270,9 @@ public class AuthService
         };
         Accounts.Add(account);
         CurrentAccount = account;
-        // The save runs without being awaited, so the event fires before the file is written and
-        // any write error is not seen by the caller.
-        _ = SaveAsync();
+        // The save runs without being awaited, so the event fires before the file is written; a
+        // write error is logged.
+        _ = SaveInBackgroundAsync();
         AccountsChanged?.Invoke();
         return account;
     }
@@ -258,7 +280,7 @@ public class AuthService
     public void SetCurrent(Account account)
     {
         CurrentAccount = account;
-        _ = SaveAsync();
+        _ = SaveInBackgroundAsync();
         AccountsChanged?.Invoke();
     }
 
@@ -268,7 +290,7 @@ public class AuthService
         // When the deleted account was the current one, the selection moves to the first remaining
         // account, or to null if the list is now empty.
         if (CurrentAccount == account) CurrentAccount = Accounts.FirstOrDefault();
-        _ = SaveAsync();
+        _ = SaveInBackgroundAsync();
         AccountsChanged?.Invoke();
     }
 

@@ -249,8 +249,8 @@ public class ModrinthService
         foreach (var depId in version.RequiredDependencies)
         {
             // A failing dependency is logged and skipped, so the returned count can be lower than
-            // the number of required dependencies; only the top-level project's failure reaches
-            // the caller.
+            // the number of required dependencies; only the top-level project's failure, or a
+            // cancellation, reaches the caller.
             try
             {
                 // The label shows at most the first 8 characters of the dependency id, since its
@@ -258,7 +258,7 @@ public class ModrinthService
                 installed += await InstallProjectRecursiveAsync(depId, "依赖 " + depId.Substring(0, Math.Min(8, depId.Length)),
                     projectType, targetDir, gameVersion, loader, visited, status, ct);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // 单个依赖安装失败不中断主项目安装，记日志后继续
                 LogService.Instance.Log($"依赖安装失败（{depId}）：{ex.Message}");

@@ -278,11 +278,15 @@ public class MainViewModel : ViewModelBase
         _ = RefreshServerStatusAsync();
         _ = RefreshVersionTagsAsync();
         _ = RefreshJavaSummaryAsync();
-        // Seeds the preview with the last five lines already logged before this view model
-        // existed. The loop below enforces the five-line cap in case the collection already held
-        // lines from the LineAdded handler.
-        foreach (var line in Services.LogService.Instance.Lines.TakeLast(5)) LogPreviewLines.Add(line);
-        while (LogPreviewLines.Count > 5) LogPreviewLines.RemoveAt(0);
+        // Replaces the preview with the last five lines logged so far, queued after the LineAdded
+        // handler's pending additions, so neither those nor an earlier initialize repeat a line.
+        var recent = Services.LogService.Instance.Lines.TakeLast(5).ToList();
+        _dispatcher.TryEnqueue(() =>
+        {
+            LogPreviewLines.Clear();
+            foreach (var line in recent) LogPreviewLines.Add(line);
+            while (LogPreviewLines.Count > 5) LogPreviewLines.RemoveAt(0);
+        });
     }
 
     /// <summary>查询服务器状态。</summary>

@@ -316,17 +316,22 @@ namespace MelleTec.ViewModels
             try
             {
                 var projectType = CurrentProjectType;
-                var gameVersion = FilterVersion?.Value ?? "";
+                // The version filter is hidden for modpacks, so they are searched across all versions.
+                var gameVersion = projectType == "modpack" ? "" : FilterVersion?.Value ?? "";
                 // The loader filter applies only to mods. For other project types it is passed as
                 // null even if a loader is selected in the dropdown.
                 var loader = projectType == "mod" ? FilterLoader?.Value : null;
                 var category = FilterCategory?.Value ?? "";
                 var (results, totalHits) = await ModrinthService.Instance.SearchPagedAsync(
                     SearchQuery.Trim(), projectType, gameVersion, loader, _pageIndex * PageSize, PageSize, category);
+                // The section changed while this page was fetched, and its own search was skipped:
+                // its first page is fetched in place of these results.
+                if (projectType != CurrentProjectType) { _pageIndex = 0; await FetchPageAsync(); return; }
                 // Results are replaced only after the request succeeds, so if it fails the
                 // previous page and hit count stay on screen.
                 SearchResults.Clear();
                 foreach (var r in results) SearchResults.Add(r);
+                IsTranslated = false;
                 _totalHits = totalHits;
                 OnPropertyChanged(nameof(PageText));
                 OnPropertyChanged(nameof(CanPrevPage));
@@ -387,6 +392,8 @@ namespace MelleTec.ViewModels
         /// <summary>详情描述。</summary>
         public string DetailDescriptionText => SelectedProject?.DisplayDescription ?? "";
 
+        private int _detailsRequest;
+
         /// <summary>打开详情并异步加载项目的全部版本地区（网络状况可能导致较慢，不阻塞界面）。</summary>
         public async Task OpenDetailsAsync(ModrinthProjectItem project)
         {
@@ -399,9 +406,12 @@ namespace MelleTec.ViewModels
             GroupFiles.Clear();
             SelectedVersionGroup = null;
             Status = "正在获取版本列表...";
+            var request = ++_detailsRequest;
             try
             {
                 var versions = await ModrinthService.Instance.GetVersionsAsync(project.ProjectId);
+                // A later opening, or closing, of the details leaves this answer unused.
+                if (request != _detailsRequest || !IsDetailOpen) return;
                 // 按游戏版本分组，使列表能根据“选择地区”显示对应版本的文件
                 var groups = new Dictionary<string, VersionGroup>(StringComparer.OrdinalIgnoreCase);
                 foreach (var v in versions)
@@ -524,18 +534,19 @@ namespace MelleTec.ViewModels
         {
             if (SelectedProject == null || IsSearching) return;
 
-            // Pack is not mapped here, so installing while in the Pack section treats the project
-            // as a mod and installs it into mods.
+            // A modpack is saved to the game root, as GetDefaultTargetFolder does.
             var projectType = SelectedSection switch
             {
                 "Resourcepack" => "resourcepack",
                 "Shader" => "shader",
+                "Pack" => "modpack",
                 _ => "mod"
             };
             var targetDirName = projectType switch
             {
                 "resourcepack" => "resourcepacks",
                 "shader" => "shaderpacks",
+                "modpack" => "",
                 _ => "mods"
             };
             var targetDir = System.IO.Path.Combine(ConfigService.Instance.MinecraftDirectory, targetDirName);
@@ -762,11 +773,12 @@ namespace MelleTec.ViewModels
                 Status = $"正在下载版本 {version.Id}...";
                 await _downloadService.DownloadVersionAsync(version, progress, cancellationToken, onStatus);
 
-                Status = $"版本 {version.Id} 下载完成，已设为当前版本";
                 // The lists are reloaded after a download so the new version's state is shown. The
-                // current version is then re-read because the download sets it as current.
+                // current version is then re-read because the download sets it as current. The
+                // reload clears the status, so the completion message follows it.
                 await LoadAsync();
                 await RefreshCurrentVersionAsync();
+                Status = $"版本 {version.Id} 下载完成，已设为当前版本";
                 return true;
             }
             catch (OperationCanceledException)

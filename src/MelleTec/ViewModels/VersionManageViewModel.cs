@@ -63,7 +63,8 @@ public class VersionManageViewModel : ViewModelBase
         try { var cfg = await _configService.LoadAsync(); IsCurrent = string.Equals(cfg.GameVersion, versionName, StringComparison.OrdinalIgnoreCase); }
         catch { IsCurrent = false; }
 
-        // 后台统计体量（不阻塞 UI）
+        // 后台统计体量（不阻塞 UI）；结果回到调用线程后再赋给绑定属性
+        string sizeText = "", filesText = "", modsText = "", savesText = "";
         await Task.Run(() =>
         {
             try
@@ -73,24 +74,25 @@ public class VersionManageViewModel : ViewModelBase
                 var files = info.Exists ? info.EnumerateFiles("*", SearchOption.AllDirectories).ToList() : new List<FileInfo>();
                 var total = files.Sum(f => f.Length);
                 // Bytes become whole megabytes, for example 157286400 / 1024 / 1024 = 150 MB.
-                SizeText = $"{total / 1024.0 / 1024.0:F0} MB";
-                FilesText = $"{files.Count} 个文件";
+                sizeText = $"{total / 1024.0 / 1024.0:F0} MB";
+                filesText = $"{files.Count} 个文件";
             }
-            catch { SizeText = "--"; FilesText = "--"; }
+            catch { sizeText = "--"; filesText = "--"; }
             try
             {
                 // Only .jar files directly inside mods are counted, not subfolders.
-                ModsText = Directory.Exists(ModsDir) ? $"{Directory.EnumerateFiles(ModsDir, "*.jar").Count()} 个" : "无 mods 目录";
+                modsText = Directory.Exists(ModsDir) ? $"{Directory.EnumerateFiles(ModsDir, "*.jar").Count()} 个" : "无 mods 目录";
             }
-            catch { ModsText = "--"; }
+            catch { modsText = "--"; }
             try
             {
                 // Saves come from the shared game directory, so every version shows the same
                 // count. Each subfolder counts as one save.
-                SavesText = Directory.Exists(SavesDir) ? $"{Directory.GetDirectories(SavesDir).Length} 个存档" : "无存档";
+                savesText = Directory.Exists(SavesDir) ? $"{Directory.GetDirectories(SavesDir).Length} 个存档" : "无存档";
             }
-            catch { SavesText = "--"; }
+            catch { savesText = "--"; }
         });
+        SizeText = sizeText; FilesText = filesText; ModsText = modsText; SavesText = savesText;
 
         // Java 要求（读取版本 JSON，解析失败也不影响诊断）
         try

@@ -37,6 +37,7 @@ namespace MelleTec.Views
         private CancellationTokenSource? _downloadCts;
         private long _lastBytes;
         private long _lastTimestamp;
+        private double _lastSpeed;
         private Button? _activeNav;
 
         public VersionDownloadPage()
@@ -158,7 +159,7 @@ namespace MelleTec.Views
             DialogProgressText.Text = stageText;
             // Resets the baseline so the first speed sample measures from the start of this
             // download.
-            _lastBytes = 0; _lastTimestamp = Stopwatch.GetTimestamp();
+            _lastBytes = 0; _lastSpeed = 0; _lastTimestamp = Stopwatch.GetTimestamp();
 
             // Progress<T> posts back to the context it was created on, so both callbacks update
             // controls on the UI thread. stageText is captured so every byte report keeps the
@@ -177,12 +178,11 @@ namespace MelleTec.Views
                 }
                 var now = Stopwatch.GetTimestamp();
                 var seconds = (now - _lastTimestamp) / (double)Stopwatch.Frequency;
-                // Speed is measured between two consecutive reports. Reports less than 50 ms apart
-                // give 0, which hides the speed and time left. Example: 2 MB more after 0.5 s
-                // gives 4.0 MB/s.
-                var speed = seconds > 0.05 ? (p.ReceivedBytes - _lastBytes) / seconds : 0;
-                _lastBytes = p.ReceivedBytes;
-                _lastTimestamp = now;
+                // Speed is measured from the last report at least 50 ms back; a report sooner than
+                // that keeps the last speed and baseline. Example: 2 MB more after 0.5 s gives
+                // 4.0 MB/s.
+                var speed = seconds > 0.05 ? (p.ReceivedBytes - _lastBytes) / seconds : _lastSpeed;
+                if (seconds > 0.05) { _lastSpeed = speed; _lastBytes = p.ReceivedBytes; _lastTimestamp = now; }
                 var mb = p.ReceivedBytes / 1024.0 / 1024.0;
                 string line = p.TotalBytes > 0
                     ? $"{mb:F1} MB / {p.TotalBytes / 1024.0 / 1024.0:F1} MB"
