@@ -35,8 +35,7 @@ public class AccountTests
         Assert.Null(vm.SelectedAccount);
         Assert.False(vm.CanDelete || vm.CanSwitch);
 
-        // The view model's actions save without awaiting; let those writes land before the last one.
-        await Task.Delay(200);
+        // The view model's actions save without awaiting; this save waits its turn behind theirs.
         await Auth.SaveAsync();
         var json = await File.ReadAllTextAsync(Auth.AccountsPath);
         Assert.DoesNotContain("isCurrent", json, StringComparison.OrdinalIgnoreCase);

@@ -285,7 +285,6 @@ public class MainViewModel : ViewModelBase
         {
             LogPreviewLines.Clear();
             foreach (var line in recent) LogPreviewLines.Add(line);
-            while (LogPreviewLines.Count > 5) LogPreviewLines.RemoveAt(0);
         });
     }
 

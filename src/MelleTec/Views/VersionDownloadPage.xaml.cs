@@ -181,8 +181,8 @@ namespace MelleTec.Views
                 // Speed is measured from the last report at least 50 ms back; a report sooner than
                 // that keeps the last speed and baseline. Example: 2 MB more after 0.5 s gives
                 // 4.0 MB/s.
-                var speed = seconds > 0.05 ? (p.ReceivedBytes - _lastBytes) / seconds : _lastSpeed;
-                if (seconds > 0.05) { _lastSpeed = speed; _lastBytes = p.ReceivedBytes; _lastTimestamp = now; }
+                if (seconds > 0.05) { _lastSpeed = (p.ReceivedBytes - _lastBytes) / seconds; _lastBytes = p.ReceivedBytes; _lastTimestamp = now; }
+                var speed = _lastSpeed;
                 var mb = p.ReceivedBytes / 1024.0 / 1024.0;
                 string line = p.TotalBytes > 0
                     ? $"{mb:F1} MB / {p.TotalBytes / 1024.0 / 1024.0:F1} MB"
