@@ -149,14 +149,14 @@ public class ModrinthService
             if (chosen.Value.TryGetProperty("hashes", out var hashes) && hashes.TryGetProperty("sha1", out var s))
                 sha1 = s.GetString();
 
-            var gvs = new List<string>();
+            var gameVersions = new List<string>();
             if (el.TryGetProperty("game_versions", out var gv) && gv.ValueKind == JsonValueKind.Array)
             {
                 foreach (var g in gv.EnumerateArray())
                 {
-                    var s2 = g.GetString();
-                    if (!string.IsNullOrEmpty(s2))
-                        gvs.Add(s2);
+                    var gameVersion = g.GetString();
+                    if (!string.IsNullOrEmpty(gameVersion))
+                        gameVersions.Add(gameVersion);
                 }
             }
 
@@ -164,7 +164,7 @@ public class ModrinthService
             {
                 Id = el.TryGetProperty("id", out var id) ? id.GetString() ?? "" : "",
                 VersionNumber = el.TryGetProperty("version_number", out var vn) ? vn.GetString() ?? "" : "",
-                GameVersions = gvs,
+                GameVersions = gameVersions,
                 FileName = fileName,
                 FileUrl = fileUrl,
                 Sha1 = sha1

@@ -174,9 +174,9 @@ public class VersionDownloadService
         {
             await PackInstallService.Instance.InstallVanillaVersionAsync(version.Id, onStatus, progress, cancellationToken ?? default);
             // The installed version becomes the current version in the saved config.
-            var ownerCfg = await ConfigService.Instance.LoadAsync();
-            ownerCfg.GameVersion = version.Id;
-            await ConfigService.Instance.SaveAsync(ownerCfg);
+            var vanillaCfg = await ConfigService.Instance.LoadAsync();
+            vanillaCfg.GameVersion = version.Id;
+            await ConfigService.Instance.SaveAsync(vanillaCfg);
             LogService.Instance.Log($"原版 {version.Id} 安装完成，已设为当前版本。");
             return;
         }

@@ -178,29 +178,29 @@ public class VersionParserService
         throw new FileNotFoundException($"版本目录下未找到有效的版本 JSON（含 mainClass 字段）：{versionDir}");
     }
 
-    VersionJson version_json;
+    VersionJson versionJson;
     try
     {
       // The chosen file is read again here, so read errors are reported as a FormatException
       // rather than being skipped as they are during probing.
-      version_json = await JsonHelper.DeserializeFromFileAsync<VersionJson>(jsonPath);
+      versionJson = await JsonHelper.DeserializeFromFileAsync<VersionJson>(jsonPath);
     }
     catch (Exception ex)
     {
       throw new FormatException($"版本文件解析失败：{jsonPath}\n{ex.Message}", ex);
     }
 
-    if (version_json == null)
+    if (versionJson == null)
       throw new FormatException($"版本文件内容为空：{jsonPath}");
 
     // 继承版本由上层 MergeVersion 补全 mainClass
-    if (string.IsNullOrWhiteSpace(version_json.MainClass)
-        && string.IsNullOrWhiteSpace(version_json.InheritsFrom))
+    if (string.IsNullOrWhiteSpace(versionJson.MainClass)
+        && string.IsNullOrWhiteSpace(versionJson.InheritsFrom))
       throw new FormatException($"版本文件缺少 mainClass 字段：{jsonPath}");
 
-    version_json.ResolvedJsonPath = jsonPath;
-    version_json.ResolvedVersionDir = versionDir;
-    return version_json;
+    versionJson.ResolvedJsonPath = jsonPath;
+    versionJson.ResolvedVersionDir = versionDir;
+    return versionJson;
   }
 
   // ─────────────────────────────────────────

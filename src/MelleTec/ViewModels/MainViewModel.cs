@@ -356,11 +356,11 @@ public class MainViewModel : ViewModelBase
                 }
             }
             catch { /* 容错 */ }
-            var hasKeyFile = !string.IsNullOrEmpty(versionJson.JavaVersion?.Component)
+            var hasRuntimeFolder = !string.IsNullOrEmpty(versionJson.JavaVersion?.Component)
                 && Directory.Exists(Path.Combine(_configService.MinecraftDirectory, "runtime", versionJson.JavaVersion!.Component!));
             // Java counts as ready if any local major version is at least the required one, or if
             // the version's named runtime folder already exists under the Minecraft directory.
-            var javaTag = localMax >= required || hasKeyFile ? $"Java {required} 已就绪" : $"需要 Java {required}";
+            var javaTag = localMax >= required || hasRuntimeFolder ? $"Java {required} 已就绪" : $"需要 Java {required}";
             _dispatcher.TryEnqueue(() => JavaTagText = javaTag);
         }
         catch (Exception ex) { LogService.Instance.Log("读取版本 Java 需求失败：" + ex.Message); }

@@ -612,14 +612,14 @@ namespace MelleTec.ViewModels
             {
                 // 只翻译描述；项目名保持原文
                 var items = SearchResults.ToList();
-                var descs = items.Select(i => i.Description).ToList();
-                var trs = await TranslationService.Instance.TranslateBatchToChineseAsync(descs);
+                var descriptions = items.Select(i => i.Description).ToList();
+                var translations = await TranslationService.Instance.TranslateBatchToChineseAsync(descriptions);
 
                 // Only the overlapping count is applied. Empty or null translations leave that
                 // item showing its original text.
-                for (int i = 0; i < items.Count && i < trs.Count; i++)
+                for (int i = 0; i < items.Count && i < translations.Count; i++)
                 {
-                    var d = trs[i];
+                    var d = translations[i];
                     if (d is { Length: > 0 }) items[i].ApplyTranslation(null, d);
                 }
                 IsTranslated = true;

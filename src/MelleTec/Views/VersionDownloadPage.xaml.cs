@@ -279,7 +279,7 @@ namespace MelleTec.Views
             }
         }
 
-        private async Task PromptInstallerAsync(string mc)
+        private async Task PromptInstallerAsync(string gameVersion)
         {
             try
             {
@@ -289,7 +289,7 @@ namespace MelleTec.Views
                 panel.Children.Add(loaderCombo);
                 var ask = new ContentDialog
                 {
-                    Title = $"为 {mc} 安装模组加载器？",
+                    Title = $"为 {gameVersion} 安装模组加载器？",
                     Content = panel,
                     PrimaryButtonText = "安装", CloseButtonText = "跳过",
                     DefaultButton = ContentDialogButton.Primary, XamlRoot = XamlRoot
@@ -302,26 +302,26 @@ namespace MelleTec.Views
                 // Only "neoforge" reaches the default arm.
                 var loaderName = kind switch { "fabric" => "Fabric", "forge" => "Forge", "quilt" => "Quilt", _ => "NeoForge" };
                 ViewModel?.SetStatus($"正在获取 {loaderName} 版本列表...");
-                var versions = await LoaderService.Instance.GetLoaderVersionsAsync(mc, kind);
+                var versions = await LoaderService.Instance.GetLoaderVersionsAsync(gameVersion, kind);
                 // An empty list means this game version has no build of the chosen loader.
                 if (versions.Count == 0)
                 {
-                    ViewModel?.SetStatus($"{mc} 暂不支持 {loaderName}，请稍后再试。");
+                    ViewModel?.SetStatus($"{gameVersion} 暂不支持 {loaderName}，请稍后再试。");
                     return;
                 }
                 // The first entry is preselected, and the dialog text calls it the latest.
                 var combo = new ComboBox { MinWidth = 260, ItemsSource = versions, SelectedIndex = 0, IsEditable = false };
-                var panel2 = new StackPanel { Spacing = 10 };
-                panel2.Children.Add(new TextBlock { Text = $"将安装到 Minecraft {mc}。默认选择最新版，也可指定其他版本。", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"] });
-                panel2.Children.Add(combo);
-                var ask2 = new ContentDialog
+                var versionPanel = new StackPanel { Spacing = 10 };
+                versionPanel.Children.Add(new TextBlock { Text = $"将安装到 Minecraft {gameVersion}。默认选择最新版，也可指定其他版本。", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"] });
+                versionPanel.Children.Add(combo);
+                var askVersion = new ContentDialog
                 {
                     Title = $"选择 {loaderName} 版本",
-                    Content = panel2,
+                    Content = versionPanel,
                     PrimaryButtonText = "安装", CloseButtonText = "取消",
                     DefaultButton = ContentDialogButton.Primary, XamlRoot = XamlRoot
                 };
-                if (await ask2.ShowAsync() != ContentDialogResult.Primary) return;
+                if (await askVersion.ShowAsync() != ContentDialogResult.Primary) return;
                 var loaderVersion = combo.SelectedItem as string;
                 if (string.IsNullOrEmpty(loaderVersion)) return;
                 var busyText = new TextBlock { Text = $"正在安装 {loaderName} {loaderVersion}...", TextWrapping = TextWrapping.Wrap };
@@ -337,7 +337,7 @@ namespace MelleTec.Views
                     try
                     {
                         ViewModel?.SetStatus($"正在安装 {loaderName} {loaderVersion}...");
-                        var profile = await LoaderService.Instance.InstallAsync(mc, kind, loaderVersion);
+                        var profile = await LoaderService.Instance.InstallAsync(gameVersion, kind, loaderVersion);
                         var cfg = await ConfigService.Instance.LoadAsync();
                         // The installed profile becomes the configured game version.
                         cfg.GameVersion = profile;
