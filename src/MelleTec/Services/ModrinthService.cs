@@ -227,15 +227,13 @@ public class ModrinthService
         if (version == null)
             throw new InvalidOperationException($"{displayName} 没有适配 {gameVersion} 的版本。");
 
-        var fileUrl = version.FileUrl;
-        var fileName = version.FileName;
-        status?.Report($"正在安装 {displayName}（{fileName}）...");
+        status?.Report($"正在安装 {displayName}（{version.FileName}）...");
         var task = new DownloadTask
         {
-            Urls = new List<string> { fileUrl },
-            LocalPath = CombineInFolder(targetDir, fileName),
+            Urls = new List<string> { version.FileUrl },
+            LocalPath = CombineInFolder(targetDir, version.FileName),
             ExpectedSha1 = version.Sha1,
-            DisplayName = fileName
+            DisplayName = version.FileName
         };
         var ok = await DownloadService.Instance.DownloadOneAsync(task, null, ct);
         if (!ok)

@@ -183,8 +183,7 @@ public class VersionDownloadService
 
         // Apply mirror to download URLs
         var settings = SettingsService.Instance.Load();
-        var originalUrl = version.DownloadUrl;
-        var mirroredUrl = NetworkService.ApplyMirror(originalUrl, settings.DownloadSource);
+        var mirroredUrl = NetworkService.ApplyMirror(version.DownloadUrl, settings.DownloadSource);
 
         var mcDir = ConfigService.Instance.MinecraftDirectory;
         Directory.CreateDirectory(mcDir);
@@ -202,13 +201,11 @@ public class VersionDownloadService
         Directory.CreateDirectory(downloadDir);
 
         // Download (use mirrored URL for actual download)
-        var downloadUrl = mirroredUrl;
-
-        LogService.Instance.Log($"开始下载：{downloadUrl}");
+        LogService.Instance.Log($"开始下载：{mirroredUrl}");
         // The mirrored URL is listed before the original one.
         var task = new DownloadTask
         {
-            Urls = [downloadUrl, version.DownloadUrl],
+            Urls = [mirroredUrl, version.DownloadUrl],
             LocalPath = zipPath,
             DisplayName = fileName
         };
@@ -244,10 +241,9 @@ public class VersionDownloadService
         if (!string.IsNullOrEmpty(packVersion))
         {
             try { Directory.Delete(extractDir, true); } catch { }
-            var cfgService = ConfigService.Instance;
-            var packCfg = await cfgService.LoadAsync();
+            var packCfg = await ConfigService.Instance.LoadAsync();
             packCfg.GameVersion = packVersion;
-            await cfgService.SaveAsync(packCfg);
+            await ConfigService.Instance.SaveAsync(packCfg);
             LogService.Instance.Log($"整合包安装完成，已设为当前版本：{packVersion}");
             return;
         }
@@ -258,15 +254,14 @@ public class VersionDownloadService
 
         LogService.Instance.Log($"版本包解压完成（{method}），文件已合并到 .minecraft。");
 
-        var configService = ConfigService.Instance;
         // Detection runs after the merge. The marker is written so the detected version is
         // recognised as an installed pack.
-        var auto = configService.AutoDetectVersion();
-        var cfg = await configService.LoadAsync();
+        var auto = ConfigService.Instance.AutoDetectVersion();
+        var cfg = await ConfigService.Instance.LoadAsync();
         if (auto != null)
         {
             cfg.GameVersion = auto;
-            await configService.SaveAsync(cfg);
+            await ConfigService.Instance.SaveAsync(cfg);
             PackInstallService.WritePackMarker(mcDir, auto, version.Title);
             LogService.Instance.Log($"已自动识别版本：{auto}");
         }

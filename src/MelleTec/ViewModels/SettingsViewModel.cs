@@ -153,8 +153,7 @@ public class SettingsViewModel : ViewModelBase
         if (_suppressAutoSave) return;
         _autoSaveCts?.Cancel();
         _autoSaveCts = new System.Threading.CancellationTokenSource();
-        var token = _autoSaveCts.Token;
-        _ = AutoSaveLoopAsync(token);
+        _ = AutoSaveLoopAsync(_autoSaveCts.Token);
     }
 
     private async Task AutoSaveLoopAsync(System.Threading.CancellationToken token)

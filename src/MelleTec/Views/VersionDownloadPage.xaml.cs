@@ -164,11 +164,9 @@ namespace MelleTec.Views
             // Progress<T> posts back to the context it was created on, so both callbacks update
             // controls on the UI thread. stageText is captured so every byte report keeps the
             // latest stage line above the numbers.
-            var stage = new Progress<string>(s => { stageText = s; DialogProgressText.Text = s; });
-            var stageReporter = (IProgress<string>)stage;
+            IProgress<string> stage = new Progress<string>(s => { stageText = s; DialogProgressText.Text = s; });
 
             _downloadCts = new CancellationTokenSource();
-            var ct = _downloadCts.Token;
             var progress = new Progress<DownloadProgress>(p =>
             {
                 if (p.TotalBytes > 0)
@@ -182,18 +180,17 @@ namespace MelleTec.Views
                 // that keeps the last speed and baseline. Example: 2 MB more after 0.5 s gives
                 // 4.0 MB/s.
                 if (seconds > 0.05) { _lastSpeed = (p.ReceivedBytes - _lastBytes) / seconds; _lastBytes = p.ReceivedBytes; _lastTimestamp = now; }
-                var speed = _lastSpeed;
                 var mb = p.ReceivedBytes / 1024.0 / 1024.0;
                 string line = p.TotalBytes > 0
                     ? $"{mb:F1} MB / {p.TotalBytes / 1024.0 / 1024.0:F1} MB"
                     : $"{mb:F1} MB";
-                if (speed > 0)
+                if (_lastSpeed > 0)
                 {
-                    line += $" · {speed / 1024.0 / 1024.0:F1} MB/s";
+                    line += $" · {_lastSpeed / 1024.0 / 1024.0:F1} MB/s";
                     if (p.TotalBytes > 0 && p.ReceivedBytes < p.TotalBytes)
                     {
                         // Example: 50 MB left at 4 MB/s gives 12.5 s, shown as "12 秒".
-                        var remaining = (p.TotalBytes - p.ReceivedBytes) / speed;
+                        var remaining = (p.TotalBytes - p.ReceivedBytes) / _lastSpeed;
                         line += " · 预计剩余 " + FormatRemaining(remaining);
                     }
                 }
@@ -201,7 +198,7 @@ namespace MelleTec.Views
             });
 
             var dialogTask = DownloadDialog.ShowAsync().AsTask();
-            var downloadTask = vm.DownloadAsync(version, progress, ct, s => stageReporter.Report(s));
+            var downloadTask = vm.DownloadAsync(version, progress, _downloadCts.Token, s => stage.Report(s));
             bool ok;
             // The dialog and the download race. If the dialog closes first, only its Primary
             // button ("取消") cancels the token; any other close leaves the download running while
