@@ -218,8 +218,6 @@ namespace MelleTec
         public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
         {
             // This window has no binding connectors, so the result is always null.
-            _ = connectionId;
-            _ = target;
             global::Microsoft.UI.Xaml.Markup.IComponentConnector returnValue = null;
             return returnValue;
         }
